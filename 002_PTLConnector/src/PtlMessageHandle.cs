@@ -1,0 +1,9 @@
+namespace PTLConnector
+{
+    class PtlMessageHandle
+    {
+        public PtlMessageHandle()
+        {
+        }
+    }
+}
