@@ -18,7 +18,7 @@ using common_agent.builders;
 using common_agent.constants;
 using common_agent.thingstate;
 using common_agent.utils;
-using csharp_agent.Api;
+using Api;
 using Google.Protobuf.Collections;
 using Google.Protobuf.WellKnownTypes;
 using Microsoft.Extensions.Logging;
