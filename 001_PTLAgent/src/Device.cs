@@ -973,9 +973,13 @@ namespace PTLAgent
                 return err;
             }
 
-            // The error from GetLabels is not checked here; RebuildProperties calls GetLabels
-            // again and returns that error.
-            var (labels, _) = this.GetLabels();
+            // A repeated label id stops the connect with GetLabels' error before InitLabel.
+            var (labels, errLabels) = this.GetLabels();
+            if (errLabels != null)
+            {
+                return errLabels;
+            }
+
             err = this.Connector.InitLabel(labels);
             if (err != null)
             {
