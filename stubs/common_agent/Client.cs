@@ -57,7 +57,8 @@ namespace common_agent.rpc
                 return;
             }
 
-            var link = new Link(tcp.GetStream(), this._logger);
+            var stream = tcp.GetStream();
+            var link = new Link(stream, this._logger);
             var messages = new BlockingCollection<HubMessage>();
             Console.CancelKeyPress += (_, e) =>
             {
@@ -83,7 +84,7 @@ namespace common_agent.rpc
                 {
                     while (true)
                     {
-                        var message = HubMessage.Parser.ParseDelimitedFrom(tcp.GetStream());
+                        var message = HubMessage.Parser.ParseDelimitedFrom(stream);
                         if (message.MessageCase == HubMessage.MessageOneofCase.CommandResult)
                         {
                             link.Complete(message.CommandResult);
