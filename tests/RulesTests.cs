@@ -61,7 +61,7 @@ namespace PTLAgent.Tests
             public void TheReaderDropsAFrameTooShortOrWithAWrongTail()
             {
                 using var rig = new Rig("01").Connected();
-                rig.Gateway.Send("AA 00 05 01 02 03 04 " + Completed((7, 7)).Replace(" 55", " 00") + " " + JobTests.Completed1Count5);
+                rig.Gateway.Send("AA 00 00 AA 00 05 01 02 03 04 " + Completed((7, 7)).Replace(" 55", " 00") + " " + JobTests.Completed1Count5);
                 Assert.True(rig.Hub.WaitFor(() => rig.Hub.Values.Count == 2));
                 Thread.Sleep(200);
                 Assert.Equal(2, rig.Hub.Values.Count);

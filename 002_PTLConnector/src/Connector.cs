@@ -129,7 +129,7 @@ namespace PTLConnector
                 while(headByte != HEAD && _MsgDataBuffer.Count > 0)
                 {
                     _logger.LogDebug($"The first byte-{headByte.ToString(HFMT)} in the buffer is not a message head");
-                    lock (_MsgDataBuffer)
+                    lock (_MsgDataBufferLock)
                     {
                         _MsgDataBuffer.RemoveAt(0);
                         if (_MsgDataBuffer.Count > 0)
@@ -154,14 +154,14 @@ namespace PTLConnector
                 {
                     _logger.LogDebug($"The length-{length} on message or the label address is wrong");
 
-                    if(length >= 3)
+                    if(length >= 2)
                     {
                         data = new byte[3];
                         lock (_MsgDataBufferLock)
                         {
                             Array.Copy(_MsgDataBuffer.ToArray(), 0, data, 0, 3);
+                            _MsgDataBuffer.RemoveRange(0, 2);
                         }
-                        _MsgDataBuffer.RemoveRange(0, 2);
                         _logger.LogDebug($"data-{PTLUtils.Utils.ByteToString(data)} is removed");
                     }
                 }
@@ -186,7 +186,7 @@ namespace PTLConnector
                     else
                     {
                         data = new byte[length];
-                        lock (_MsgDataBuffer)
+                        lock (_MsgDataBufferLock)
                         {
                             Array.Copy(_MsgDataBuffer.ToArray(), 0, data, 0, length);
                         }
@@ -233,7 +233,10 @@ namespace PTLConnector
                         }
                         _logger.LogDebug($"frame-{PTLUtils.Utils.ByteToString(data)} have handled");
 
-                        _MsgDataBuffer.RemoveRange(0, length);
+                        lock (_MsgDataBufferLock)
+                        {
+                            _MsgDataBuffer.RemoveRange(0, length);
+                        }
                         _logger.LogDebug($"data-{PTLUtils.Utils.ByteToString(data)} is removed");
                     }
                 }
@@ -417,6 +420,15 @@ namespace PTLConnector
 
         public System.Threading.Tasks.Task<Errors> Connect()
         {
+            if (!_HandleBufDataThreadFlag)
+            {
+                //Disconnect stopped the buffer thread: start it again
+                _HandleBufDataThread.Join();
+                _HandleBufDataThreadFlag = true;
+                _HandleBufDataThread = new System.Threading.Thread(HandleBufData);
+                _HandleBufDataThread.IsBackground = true;
+                _HandleBufDataThread.Start();
+            }
             return System.Threading.Tasks.Task.Run<Errors>(() =>
             {
                 Exception err = this._TcpClient.Start();
@@ -434,6 +446,7 @@ namespace PTLConnector
             Errors errors = null;
             try
             {
+                _HandleBufDataThreadFlag = false;
                 this._TcpClient.Stop();
             }
             catch (Exception ex)
@@ -511,6 +524,10 @@ namespace PTLConnector
                 PtlLabel lab = this.Gateway.Labels[labelName];
                 _data.AddRange(lab.Address);
             }
+            else
+            {
+                return new Errors($"Label {labelName} not found");
+            }
             _data.Add(Convert.ToByte(3 * jobs.Count));
             _data.Add(0x01);
             for (int i = 0; i < jobs.Count; i++)
@@ -544,6 +561,10 @@ namespace PTLConnector
                 PtlLabel lab = this.Gateway.Labels[labelName];
                 _data.AddRange(lab.Address);
             }
+            else
+            {
+                return new Errors($"Label {labelName} not found");
+            }
             _data.Add(0x02);
             _data.Add(0x00);
             _data.Add(Convert.ToByte(lightOrder));
@@ -574,6 +595,10 @@ namespace PTLConnector
                 PtlLabel lab = this.Gateway.Labels[labelName];
                 _data.AddRange(lab.Address);
             }
+            else
+            {
+                return new Errors($"Label {labelName} not found");
+            }
             _data.Add(0x02);
             _data.Add(0x00);
             _data.Add(0x00);
@@ -602,6 +627,10 @@ namespace PTLConnector
             {
                 PtlLabel lab = this.Gateway.Labels[labelName];
                 _data.AddRange(lab.Address);
+            }
+            else
+            {
+                return new Errors($"Label {labelName} not found");
             }
             _data.Add(Convert.ToByte(7 * jobs.Count));
             _data.Add(0x03);
