@@ -117,6 +117,7 @@ namespace PTLAgent.Tests
 
         public int Port { get; }
         public bool Closed { get; private set; }
+        public int Accepted { get; private set; }
 
         public string Received
         {
@@ -156,6 +157,7 @@ namespace PTLAgent.Tests
                     var client = this._listener.AcceptTcpClient();
                     this._client = client;
                     this.Closed = false;
+                    this.Accepted++;
                     var buffer = new byte[1024];
                     int count;
                     while ((count = client.GetStream().Read(buffer)) > 0)

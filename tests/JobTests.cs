@@ -178,7 +178,7 @@ namespace PTLAgent.Tests
             }
 
             [Fact]
-            public void AConfigurationWithoutAddressPortOrLabelsIsRefused()
+            public void AConfigurationWithoutAddressPortOrALabelListIsRefused()
             {
                 using var rig = new Rig("01");
                 foreach (var (key, message) in new[]
@@ -194,6 +194,10 @@ namespace PTLAgent.Tests
                 }
 
                 Assert.Equal("01", rig.Device.ConfigurationFields()["labels"].ListValue.Values.Single().StringValue);
+
+                var notAList = rig.Config("02");
+                notAList.Value.Fields["labels"] = Rig.Json("\"02\"");
+                Assert.NotNull(rig.Agent.HandleConfiguration(notAList));
             }
         }
 
@@ -233,6 +237,12 @@ namespace PTLAgent.Tests
                 Assert.Equal(new[] { "label_01_jobs", "label_01_displays", "label_01_alarm", "label_01_leds" },
                     rig.Hub.Confirms.Select(c => c.Name));
                 Assert.Equal(Rig.Json("[1]"), rig.Hub.Confirms[3].Value);
+
+                // The written states are stored: turning LED 0 off sends its frame.
+                Assert.Equal(Rig.Json("true"), rig.Device.FindProperty("label_01_alarm").Item1.Value);
+                rig.Gateway.Clear();
+                Assert.Null(rig.Action("turn_off_leds", "{\"label\":\"01\",\"leds\":[0]}"));
+                Assert.Equal(Led(0, 0) + " ", rig.Gateway.Received);
             }
         }
 
@@ -263,6 +273,10 @@ namespace PTLAgent.Tests
                 Assert.Equal("Label 01 is repeated", rig.Action("connect").Message);
                 Assert.Equal((ThingStatus.Error, "Label 01 is repeated", null), rig.Hub.States.Last());
                 Assert.Equal(Api.ResponseStatus.Failed, rig.Hub.Responses.Single().Status);
+
+                // A second try closes the first try's link.
+                Assert.NotNull(rig.Action("connect"));
+                Assert.True(SpinWait.SpinUntil(() => rig.Gateway.Accepted == 2, 5000));
             }
 
             [Fact]

@@ -149,8 +149,8 @@ namespace PTLAgent
         }
 
         /// <summary>
-        /// Returns the live queue, not a copy. Anything the caller dequeues is removed from the
-        /// device.
+        /// Returns a copy of the queue and empties the device's own under the lock, so the caller
+        /// owns what it dequeues.
         /// </summary>
         public Queue<Action> AllPendingActions()
         {
@@ -158,7 +158,8 @@ namespace PTLAgent
             _lock.WaitOne();
             try
             {
-                tmpPendingActions = _pendingActions;
+                tmpPendingActions = new Queue<Action>(_pendingActions);
+                _pendingActions.Clear();
             }
             finally
             {
@@ -550,7 +551,7 @@ namespace PTLAgent
         /// </summary>
         public Errors WriteProperty(Write write)
         {
-            var (_, findPropError) = FindProperty(write.Id.Name);
+            var (prop, findPropError) = FindProperty(write.Id.Name);
 
             if (findPropError != null)
                 return new Errors("Property " + write.Id.Name + " " + findPropError.Message);
@@ -618,6 +619,8 @@ namespace PTLAgent
                     break;
                 case "alarm":
                     error = Connector.AlarmControl(label, write.Value.BoolValue ? 1 : 0);
+                    if (error == null)
+                        prop.Value = Value.ForBool(write.Value.BoolValue);
                     break;
                 case "leds":
                     // The list position is the LED index. On the first connector error the loop
@@ -630,6 +633,9 @@ namespace PTLAgent
                         if (error != null)
                             break;
 
+                        // The cache keeps the state of each LED the connector took.
+                        if (i < prop.Value.ListValue.Values.Count)
+                            prop.Value.ListValue.Values[i] = Value.ForNumber(ledStatus);
                         i++;
                     }
 
@@ -731,15 +737,14 @@ namespace PTLAgent
             }
 
             int alarmStatus = enabled ? 1 : 0;
-            // This sets the value on the cached instance itself, before the connector call. A
-            // failed AlarmControl still leaves the cache showing the requested state.
-            prop.Value = Value.ForBool(enabled);
-
             error = Connector.AlarmControl(label, alarmStatus);
             if (error != null)
             {
                 return error;
             }
+
+            // This sets the value on the cached instance itself, once the connector took it.
+            prop.Value = Value.ForBool(enabled);
 
             if (_properties.TryGetValue(prop.Id.Name, out var prevProp))
             {
@@ -778,14 +783,14 @@ namespace PTLAgent
                 // is updated for every listed index.
                 if ((int) (prop.Value.ListValue.Values[led].NumberValue) != ledStatus)
                 {
-                    // The cached instance is changed before the hardware call, so a failure leaves
-                    // the cache ahead of the device.
-                    prop.Value.ListValue.Values[led] = Value.ForNumber(ledStatus);
+                    // The cached instance is changed only after the hardware call succeeded.
                     var error = Connector.LedControl(label, led, ledStatus);
                     if (error != null)
                     {
                         return error;
                     }
+
+                    prop.Value.ListValue.Values[led] = Value.ForNumber(ledStatus);
                 }
 
                 if (_properties.TryGetValue(prop.Id.Name, out var prevProp))
@@ -813,9 +818,16 @@ namespace PTLAgent
             var fields = ConfigurationFields();
             var address = fields["address"].StringValue;
             var port = (int) fields["port"].NumberValue;
+            // A connector left by an earlier Connect call is closed and its handlers removed
+            // before the new one gets its own.
+            if (Connector != null)
+            {
+                Connector.Disconnect();
+                Connector.JobCompletedEvent -= _Connector_JobCompletedEvent;
+                Connector.LabelErrorEvent -= _Connector_LabelErrorEvent;
+            }
+
             Connector = new Connector(new PtlGateway(address, port, "", ""), _logLevelConnector);
-            // Handlers are attached to each new Connector. Older connectors from earlier Connect
-            // calls keep their handlers.
             Connector.JobCompletedEvent += _Connector_JobCompletedEvent;
             Connector.LabelErrorEvent += _Connector_LabelErrorEvent;
             // Blocks on the async connect.
@@ -823,6 +835,7 @@ namespace PTLAgent
             if (connError != null) return connError;
 
             var (labels, getLabelsError) = GetLabels();
+            if (getLabelsError != null) return getLabelsError;
 
             connError = Connector.InitLabel(labels);
             if (connError != null) return connError;

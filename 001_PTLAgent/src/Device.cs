@@ -43,7 +43,8 @@ namespace PTLAgent
         private readonly ConcurrentDictionary<string, Gateway.Property> _properties;
         /// <summary>
         /// Labels that SaveConfiguration found missing from a new label list, keyed by label id;
-        /// RemoveLabels turns them into delete commands and empties the map.
+        /// RemoveLabels turns them into delete commands, and RebuildProperties empties the map once
+        /// every delete succeeded.
         /// </summary>
         private readonly ConcurrentDictionary<string, Value> _removeLabels;
         /// <summary>
@@ -56,6 +57,11 @@ namespace PTLAgent
         /// _config.
         /// </summary>
         private readonly Mutex _lock;
+        /// <summary>
+        /// Held while a slot list is edited or a value is published, as job-completed events edit
+        /// the same lists from the connector's thread.
+        /// </summary>
+        private readonly Lock _slotsLock;
         /// <summary>
         /// Debug when the constructor's debugConnector flag is set, otherwise None; handed to every
         /// Connector that Connect creates.
@@ -105,6 +111,7 @@ namespace PTLAgent
         {
             this._id = id;
             this._lock = new Mutex();
+            this._slotsLock = new Lock();
             this._properties = new ConcurrentDictionary<string, Gateway.Property>();
             this._removeLabels = new ConcurrentDictionary<string, Value>();
             this._autoReconnect = false;
@@ -448,6 +455,9 @@ namespace PTLAgent
                 }
             }
 
+            // A failed delete returns above and keeps the labels queued for the next rebuild.
+            this._removeLabels.Clear();
+
             // Only properties missing from _properties get a create command, so properties of
             // labels that are kept are left untouched.
             commands = this.CreateLabels(labels);
@@ -655,7 +665,7 @@ namespace PTLAgent
         /// </summary>
         public Errors WriteProperty(Gateway.Write write)
         {
-            var (_, errProperty) = this.FindProperty(write.Id.Name);
+            var (property, errProperty) = this.FindProperty(write.Id.Name);
             if (errProperty != null)
             {
                 return new Errors("Property " + write.Id.Name + " " + errProperty.Message);
@@ -732,6 +742,11 @@ namespace PTLAgent
                 case "alarm":
                     // The connector takes the alarm as 1 for on and 0 for off.
                     err = this.Connector.AlarmControl(labelId, write.Value.BoolValue ? 1 : 0);
+                    if (err == null)
+                    {
+                        property.Value = Value.ForBool(write.Value.BoolValue);
+                    }
+
                     break;
                 case "leds":
                     // Each list element is one LED: its position is the LED index and its number
@@ -746,6 +761,12 @@ namespace PTLAgent
                             // Stops at the first LED the connector rejects; the LEDs before it
                             // stay as they were set, and the error is wrapped below.
                             break;
+                        }
+
+                        // The stored list holds the status of each LED the connector took.
+                        if (index < property.Value.ListValue.Values.Count)
+                        {
+                            property.Value.ListValue.Values[index] = Value.ForNumber(status);
                         }
 
                         index++;
@@ -866,15 +887,15 @@ namespace PTLAgent
             }
 
             var status = enabled ? 1 : 0;
-            // property is the instance held in _properties, so this changes the stored value at
-            // once, before AlarmControl runs.
-            property.Value = Value.ForBool(enabled);
-
             var err = this.Connector.AlarmControl(labelId, status);
             if (err != null)
             {
                 return err;
             }
+
+            // property is the instance held in _properties, so this changes the stored value at
+            // once, after AlarmControl succeeded.
+            property.Value = Value.ForBool(enabled);
 
             // Then the stored entry is swapped for a clone carrying the new value, and the value
             // is published.
@@ -920,15 +941,15 @@ namespace PTLAgent
                 // seeded entries and throws.
                 if ((int) property.Value.ListValue.Values[index].NumberValue != s)
                 {
-                    // The stored list is edited before LedControl runs, and the first connector
-                    // error returns at once, leaving this entry changed.
-                    property.Value.ListValue.Values[index] = Value.ForNumber(s);
-
+                    // The first connector error returns at once, leaving this entry as it was;
+                    // the stored list is edited only after LedControl succeeded.
                     var err = this.Connector.LedControl(labelId, index, s);
                     if (err != null)
                     {
                         return err;
                     }
+
+                    property.Value.ListValue.Values[index] = Value.ForNumber(s);
                 }
 
                 if (this._properties.TryGetValue(property.Id.Name, out var foundProperty))
@@ -949,7 +970,7 @@ namespace PTLAgent
         /// address and port, subscribes to its job-completed and label-error events, connects and
         /// blocks on the result, initializes the labels and rebuilds the properties. The connected
         /// flag is set only when every step succeeds; on failure the new Connector stays assigned
-        /// but IsConnected still reports false.
+        /// until the next Connect closes it, and IsConnected still reports false.
         /// </summary>
         public Errors Connect()
         {
@@ -961,6 +982,14 @@ namespace PTLAgent
             var fields = this.ConfigurationFields();
             var address = fields["address"].StringValue;
             var port = (int) fields["port"].NumberValue;
+
+            // A connector left by an earlier connect is closed and its events dropped first.
+            if (this.Connector != null)
+            {
+                this.Connector.Disconnect();
+                this.Connector.JobCompletedEvent -= this._Connector_JobCompletedEvent;
+                this.Connector.LabelErrorEvent -= this._Connector_LabelErrorEvent;
+            }
 
             this.Connector = new Connector(new PtlGateway(address, port, "", ""), this._logLevelConnector);
             this.Connector.JobCompletedEvent += this._Connector_JobCompletedEvent;
@@ -1064,8 +1093,8 @@ namespace PTLAgent
 
         /// <summary>
         /// Builds one delete command for each of the four suffixes that a queued label still has
-        /// locally, then empties the queue. Iterating over a snapshot keeps the loop valid if
-        /// labels are queued while it runs.
+        /// locally; RebuildProperties empties the queue once every delete succeeded. Iterating
+        /// over a snapshot keeps the loop valid if labels are queued while it runs.
         /// </summary>
         private List<Gateway.CommandRequest> RemoveLabels()
         {
@@ -1107,7 +1136,6 @@ namespace PTLAgent
                 }
             }
 
-            this._removeLabels.Clear();
             return commands;
         }
 
@@ -1235,6 +1263,7 @@ namespace PTLAgent
         /// </summary>
         private void HandleJobs(string propertyName, Job job)
         {
+            using var slots = this._slotsLock.EnterScope();
             var (property, _) = this.FindProperty(propertyName);
             if (property == null)
             {
@@ -1280,6 +1309,7 @@ namespace PTLAgent
         /// </summary>
         private void HandleDisplays(string propertyName, Job job)
         {
+            using var slots = this._slotsLock.EnterScope();
             var (property, _) = this.FindProperty(propertyName);
             if (property == null)
             {
@@ -1321,6 +1351,7 @@ namespace PTLAgent
         /// </summary>
         private void UpdateToIotHub(string propertyName)
         {
+            using var slots = this._slotsLock.EnterScope();
             var (property, _) = this.FindProperty(propertyName);
             if (property == null)
             {

@@ -152,8 +152,11 @@ namespace PTLAgent
             }
 
             // The configuration is saved even when the device is not reconnected; a reconnect
-            // happens only if something changed, the link is Ready and auto-reconnect is on.
-            var (changed, _) = device.SaveConfiguration(config);
+            // happens only if something changed, the link is Ready and auto-reconnect is on. A
+            // failed save is returned to the caller.
+            var (changed, saveErr) = device.SaveConfiguration(config);
+            if (saveErr != null)
+                return saveErr;
             if (changed.Count > 0 && Ready() && device.AutoReconnect())
             {
                 _logger.LogDebug("Applying new configuration changes");

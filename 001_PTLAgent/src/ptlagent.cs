@@ -150,9 +150,14 @@ namespace PTLAgent
                 return error;
             }
 
-            // The second result is discarded; only the number of changed keys decides whether a
-            // reconnect is considered.
-            var (changes, _) = device.SaveConfiguration(config);
+            // A failed save is returned to the caller; otherwise only the number of changed keys
+            // decides whether a reconnect is considered.
+            var (changes, saveError) = device.SaveConfiguration(config);
+            if (saveError != null)
+            {
+                return saveError;
+            }
+
             if (changes.Count > 0)
             {
                 // A reconnect happens only when the hub is Connected and AutoReconnect is true,
