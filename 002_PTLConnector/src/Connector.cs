@@ -21,7 +21,7 @@ namespace PTLConnector
         List<PtlGateway> GetAllGateway();
 
 
-        Errors SetMaterial(string devName, List<Job> jobs);
+        Errors SetMaterial(string labelName, List<Job> jobs);
 
         Errors LedControl(string labelName, int lightOrder, int status);
 
@@ -74,7 +74,7 @@ namespace PTLConnector
         private const byte CMDCODEINIT = 0x01;
         private const byte CMDCODESCANGATEWAY = 0xFF;
         private const byte CMDCODEDOWNMATERIAL = 0x03;
-        private const byte CMDCODELDE = 0x08;
+        private const byte CMDCODELED = 0x08;
         private const byte CMDCODEALARM = 0x09;
         //帧类型
         private const byte JITFRAMECODE = 0x02;//数据帧标识
@@ -100,7 +100,7 @@ namespace PTLConnector
         {
             ResHandleDic.Add(CMDCODEINIT, InitResHandle);
             ResHandleDic.Add(CMDCODEDOWNMATERIAL, JobResHandle);
-            ResHandleDic.Add(CMDCODELDE, LedResHandle);
+            ResHandleDic.Add(CMDCODELED, LedResHandle);
             ResHandleDic.Add(CMDCODEALARM, AlarmResHandle);
 
             _TcpClient = new TcpClientHelper(this.Gateway.Ip, this.Gateway.Port, this.Gateway.Name);
@@ -192,9 +192,6 @@ namespace PTLConnector
                         }
                         _logger.LogDebug($"get a frame data of normal-{PTLUtils.Utils.ByteToString(data)}");
 
-                        byte[] frameGatewayAddr = new byte[4];
-                        Array.Copy(data, 0, frameGatewayAddr, 0, 4);
-
                         byte frameType = data[FRAMETYPEINDEX];//帧类型
                         byte controlCode = data[CONTROLCODEINDEX];//帧控制部位
 
@@ -250,14 +247,14 @@ namespace PTLConnector
             byte originByte = data[ORIGININFOINDEX];//网关上报指令来源
             int dataByteIndex = ORIGININFOINDEX + 1;
 
-            List<Job> jobCompleteneds = new List<Job>();
-            List<PtlLabel> labelHasError = new List<PtlLabel>();
+            List<Job> completedJobs = new List<Job>();
+            List<PtlLabel> labelsWithError = new List<PtlLabel>();
 
             if (originByte == 0x02)//完成任务的反馈
             {
-                int materialLblecount = data[dataByteIndex];//物料投放完成标签个数
+                int materialLabelCount = data[dataByteIndex];//物料投放完成标签个数
                 dataByteIndex++;
-                for (int i = 0; i < materialLblecount; i++)
+                for (int i = 0; i < materialLabelCount; i++)
                 {
                     if (dataByteIndex + 6 > data.Length)
                     {
@@ -267,64 +264,64 @@ namespace PTLConnector
                     byte[] lblAddr = new byte[4];
                     Array.Copy(data, dataByteIndex, lblAddr, 0, 4);
                     dataByteIndex = dataByteIndex + 4;
-                    byte res1 = data[dataByteIndex];
+                    byte labelDataLength = data[dataByteIndex];
                     dataByteIndex++;
-                    int res2 = data[dataByteIndex];
+                    int labelDataType = data[dataByteIndex];
                     dataByteIndex++;
-                    if (res1 < 2 || dataByteIndex + res1 - 2 > data.Length)
+                    if (labelDataLength < 2 || dataByteIndex + labelDataLength - 2 > data.Length)
                     {
-                        _logger.LogDebug($"gateway info-{PTLUtils.Utils.ByteToString(data)}, label data length-{res1} is wrong");
+                        _logger.LogDebug($"gateway info-{PTLUtils.Utils.ByteToString(data)}, label data length-{labelDataLength} is wrong");
                         break;
                     }
-                    byte[] dataArr = new byte[res1 - 2];
+                    byte[] dataArr = new byte[labelDataLength - 2];
 
                     Array.Copy(data, dataByteIndex, dataArr, 0, dataArr.Length);
                     dataByteIndex = dataByteIndex + dataArr.Length;
 
-                    if(res2 == 0x01)
+                    if(labelDataType == 0x01)
                     {
                         _logger.LogDebug($"gateway info-{PTLUtils.Utils.ByteToString(data)}, a material msg");
-                        PtlLabel tbtTemp = this.GetLabel(lblAddr);
-                        if (tbtTemp == null || dataArr.Length < 3)
+                        PtlLabel label = this.GetLabel(lblAddr);
+                        if (label == null || dataArr.Length < 3)
                         {
                             _logger.LogDebug($"gateway info-{PTLUtils.Utils.ByteToString(data)}, unknown label or incomplete material data");
                             continue;
                         }
-                        jobCompleteneds.Add(new Job()
+                        completedJobs.Add(new Job()
                         {
-                            BaseLabelAddressStr = tbtTemp.Name,
+                            BaseLabelAddressStr = label.Name,
                             BaseLabelAddress = lblAddr,
                             JobOrder = dataArr[0],
-                            MaterialCount = (((int)dataArr[1]) << 8) + dataArr[2],//所需物料拣选数量
+                            MaterialCount = (dataArr[1] << 8) + dataArr[2],//所需物料拣选数量
                         });
                     }
-                    else if(res2 == 0x0A)
+                    else if(labelDataType == 0x0A)
                     {
                         byte[] errorCode = dataArr;
                         _logger.LogDebug($"gateway info-{PTLUtils.Utils.ByteToString(data)}, a error msg, error code :{errorCode}");
 
-                        PtlLabel tbtTemp = this.GetLabel(lblAddr);
-                        if (tbtTemp == null)
+                        PtlLabel label = this.GetLabel(lblAddr);
+                        if (label == null)
                         {
                             _logger.LogDebug($"gateway info-{PTLUtils.Utils.ByteToString(data)}, unknown label");
                             continue;
                         }
-                        tbtTemp.ErrorCode = errorCode;
-                        labelHasError.Add(tbtTemp);
+                        label.ErrorCode = errorCode;
+                        labelsWithError.Add(label);
                     }
                 }
-                if(jobCompleteneds.Count > 0)
+                if(completedJobs.Count > 0)
                 {
                     if(JobCompletedEvent != null)
                     {
-                        JobCompletedEvent(jobCompleteneds);
+                        JobCompletedEvent(completedJobs);
                     }
                 }
-                if(labelHasError.Count > 0)
+                if(labelsWithError.Count > 0)
                 {
                     if(LabelErrorEvent != null)
                     {
-                        LabelErrorEvent(labelHasError);
+                        LabelErrorEvent(labelsWithError);
                     }
                 }
             }
@@ -347,14 +344,14 @@ namespace PTLConnector
             List<string> labelAddrList = new List<string>();
             if(resByte == 0x00)
             {
-                byte[] curLable = new byte[4];
+                byte[] curLabel = new byte[4];
                 if ((reqDataLength == 0x02 || reqDataLength == 0x04) && data.Length > CMDRESULTINDEX + 2)
                 {
                     int length = data[CMDRESULTINDEX + 2];//返回的标签数量
                     for (int i = 0; i < length && CMDRESULTINDEX + 3 + i * 4 + 4 <= data.Length; i++)
                     {
-                        Array.Copy(data, CMDRESULTINDEX + 3 + i * 4, curLable, 0, 4);
-                        labelAddrList.Add(PTLUtils.Utils.ByteToString(curLable));
+                        Array.Copy(data, CMDRESULTINDEX + 3 + i * 4, curLabel, 0, 4);
+                        labelAddrList.Add(PTLUtils.Utils.ByteToString(curLabel));
                     }
                 }
             }
@@ -368,7 +365,6 @@ namespace PTLConnector
         private bool JobResHandle(byte[] data)
         {
             byte resByte = data[CMDRESULTINDEX];
-            byte reqDataLength = data[CMDRESULTINDEX + 1];//请求的数据长度
 
             if (resByte != 0x01 && resByte != 0x00)
             {
@@ -381,7 +377,6 @@ namespace PTLConnector
         {
 
             byte resByte = data[CMDRESULTINDEX];
-            byte reqDataLength = data[CMDRESULTINDEX + 1];//请求的数据长度
 
             if (resByte != 0x01 && resByte != 0x00)
             {
@@ -393,7 +388,6 @@ namespace PTLConnector
         private bool AlarmResHandle(byte[] data)
         {
             byte resByte = data[CMDRESULTINDEX];
-            byte reqDataLength = data[CMDRESULTINDEX + 1];//请求的数据长度
             if (resByte != 0x01 && resByte != 0x00)
             {
                 _logger.LogDebug($"on handle AlarmResHandle,unknown result byte-{PTLUtils.Utils.ByteToString(resByte)}");
@@ -466,7 +460,7 @@ namespace PTLConnector
         /// <returns></returns>
         public Errors InitLabel(List<PtlLabel> labels)
         {
-            Dictionary<string, PtlLabel> lalbs = new Dictionary<string, PtlLabel>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, PtlLabel> gatewayLabels = new Dictionary<string, PtlLabel>(StringComparer.OrdinalIgnoreCase);
 
             List<byte> _data = new List<byte>();
             byte[] _gateWayAddr = this.Gateway.GetIpAddress();
@@ -479,15 +473,15 @@ namespace PTLConnector
             _data.Add(0x00);//Source gateway address
             _data.Add(0x00);
             _data.AddRange(_gateWayAddr);//Target gateway address
-            _data.Add(0x01);//Command Code-Init
+            _data.Add(CMDCODEINIT);//Command Code-Init
             //有几个写标签
             _data.Add(Convert.ToByte(labels.Count));
             for (int i = 0; i < labels.Count; i++)
             {
                 _data.AddRange(labels[i].Address);
-                lalbs.Add(labels[i].Name.Trim(), labels[i]);
+                gatewayLabels.Add(labels[i].Name.Trim(), labels[i]);
             }
-            this.Gateway.Labels = lalbs;
+            this.Gateway.Labels = gatewayLabels;
             this._TcpClient.SendMessage(Prodata(_data));
             System.Threading.Thread.Sleep(ST);
             return null;
@@ -516,8 +510,8 @@ namespace PTLConnector
             _data.Add(0x00);//Source gateway address
             _data.Add(0x00);
             _data.AddRange(_gateWayAddr);
-            _data.Add(0x03);//Command Code-SetMaterial
-            //Target labepl address
+            _data.Add(CMDCODEDOWNMATERIAL);//Command Code-SetMaterial
+            //Target label address
             _data.Add(0x01);
             if (this.Gateway.Labels.ContainsKey(labelName))
             {
@@ -553,8 +547,8 @@ namespace PTLConnector
             _data.Add(0x00);//Source gateway address
             _data.Add(0x00);
             _data.AddRange(_gateWayAddr);
-            _data.Add(0x08);//Command Code-LedControl
-            //Target labepl address
+            _data.Add(CMDCODELED);//Command Code-LedControl
+            //Target label address
             _data.Add(0x01);
             if (this.Gateway.Labels.ContainsKey(labelName))
             {
@@ -586,9 +580,9 @@ namespace PTLConnector
             _data.Add(0x00);//Source gateway address
             _data.Add(0x00);
             _data.AddRange(_gateWayAddr);
-            _data.Add(0x09);//Command Code-AlarmControl
+            _data.Add(CMDCODEALARM);//Command Code-AlarmControl
 
-            //Target labepl address
+            //Target label address
             _data.Add(0x01);
             if (this.Gateway.Labels.ContainsKey(labelName))
             {
@@ -620,8 +614,8 @@ namespace PTLConnector
             _data.Add(0x00);//Source gateway address
             _data.Add(0x00);
             _data.AddRange(_gateWayAddr);
-            _data.Add(0x03);//Command Code-SetMaterial
-            //Target labepl address
+            _data.Add(CMDCODEDOWNMATERIAL);//Command Code-SetMaterial
+            //Target label address
             _data.Add(0x01);
             if (this.Gateway.Labels.ContainsKey(labelName))
             {
@@ -647,7 +641,6 @@ namespace PTLConnector
         //根据ptl协议组成完整的数据包
         private byte[] Prodata(List<byte> data)
         {
-            byte[] sdata = new byte[data.Count + 2];
             data.Insert(0, HEAD);
             data.Add(TAIL);
             data[1] = Convert.ToByte(((data.Count - 2) & 0xFF00) >> 8);

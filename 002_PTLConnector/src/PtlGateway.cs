@@ -28,14 +28,7 @@ namespace PTLConnector
             }
             for (int i = 0; i < ipStr.Length; i++)
             {
-                try
-                {
-                    ipAdd[i] = Convert.ToByte(Int32.Parse(ipStr[i]));
-                }
-                catch (Exception ex)
-                {
-                    throw ex;
-                }
+                ipAdd[i] = Convert.ToByte(Int32.Parse(ipStr[i]));
             }
             return ipAdd;
         }
