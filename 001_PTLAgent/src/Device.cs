@@ -266,23 +266,21 @@ namespace PTLAgent
                     if (!oldConfig["labels"].Equals(newConfig["labels"]))
                     {
                         // Queues every old label that no longer appears in the new list. Example:
-                        // old labels 01 and 02, new labels 02 and 03: 01 is not found, so exists
+                        // old labels 01 and 02, new labels 02 and 03: 01 is not found, so removed
                         // stays true and 01 is queued; 02 is found and is kept.
                         foreach (var oldLabel in oldConfig["labels"].ListValue.Values)
                         {
-                            // Despite its name, exists stays true only when the old label is
-                            // absent from the new list.
-                            var exists = true;
+                            var removed = true;
                             foreach (var newLabel in newConfig["labels"].ListValue.Values)
                             {
                                 if (oldLabel.StringValue == newLabel.StringValue)
                                 {
-                                    exists = false;
+                                    removed = false;
                                     break;
                                 }
                             }
 
-                            if (exists)
+                            if (removed)
                             {
                                 // Adding the same label twice just overwrites its entry, so each
                                 // label is queued at most once.
@@ -723,7 +721,7 @@ namespace PTLAgent
                     err = this.Connector.SetMaterial(labelId, jobs);
                     break;
                 case "displays":
-                    var labels = new List<Job>();
+                    var displays = new List<Job>();
                     foreach (var displayValue in write.Value.ListValue.Values)
                     {
                         var job = new Job
@@ -734,10 +732,10 @@ namespace PTLAgent
                         // As with jobs, the local display slot changes before ShowControl is
                         // called.
                         this.HandleDisplays(write.Id.Name, job);
-                        labels.Add(job);
+                        displays.Add(job);
                     }
 
-                    err = this.Connector.ShowControl(labelId, labels);
+                    err = this.Connector.ShowControl(labelId, displays);
                     break;
                 case "alarm":
                     // The connector takes the alarm as 1 for on and 0 for off.
@@ -925,7 +923,7 @@ namespace PTLAgent
 
             var fields = request.Input.StructValue.Fields;
             var labelId = fields["label"].StringValue.Trim('"');
-            var (property, errPropery) = this.FindProperty("label_" + labelId + "_leds");
+            var (property, errProperty) = this.FindProperty("label_" + labelId + "_leds");
             if (property == null)
             {
                 return new Errors("There is no property associated with label " + labelId);

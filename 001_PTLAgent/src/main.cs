@@ -97,7 +97,7 @@ namespace PTLAgent
                 var IoTGateway = Client.NewClient(config);
 
                 // A null DebugConnectors becomes false through the == true comparison.
-                var lifx = new PtlAgent(config.Token, config.LogLevel, settings.Settings().DebugConnectors == true);
+                var agent = new PtlAgent(config.Token, config.LogLevel, settings.Settings().DebugConnectors == true);
 
                 var ctx = new CancellationTokenSource();
 
@@ -105,7 +105,7 @@ namespace PTLAgent
                 Console.WriteLine("Connecting to IoTHub Gateway: " + config.Gateway);
                 // The source passed here is never cancelled in Main, and the exit code of 0
                 // follows once Run returns.
-                IoTGateway.Run(lifx, ctx);
+                IoTGateway.Run(agent, ctx);
             }
 
             return 0;

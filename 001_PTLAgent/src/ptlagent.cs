@@ -90,21 +90,21 @@ namespace PTLAgent
             _logger.LogDebug("Received Thing: " + thing.Id);
             // A successful lookup means the thing was provisioned before; a lookup error is read
             // as not yet registered rather than as a failure.
-            var (db, dbError) = Cache.Get(thing.Id.ThingId);
-            if (dbError == null)
+            var (cached, cacheError) = Cache.Get(thing.Id.ThingId);
+            if (cacheError == null)
             {
                 // Thing already exists: disconnect it and update its attributes
-                dbError = db.Disconnect();
+                cacheError = cached.Disconnect();
                 // When disconnecting fails, the attributes stay unchanged and the error goes back
                 // to the hub.
-                if (dbError != null)
+                if (cacheError != null)
                 {
-                    return dbError;
+                    return cacheError;
                 }
 
                 // The device is left disconnected and no state update is sent; other handlers,
                 // such as the connect action, bring it back.
-                db.UpdateAttributes(thing.Attributes);
+                cached.UpdateAttributes(thing.Attributes);
 
                 return null;
             }
@@ -380,21 +380,21 @@ namespace PTLAgent
                     // the hub asked to disconnect, whether or not Disconnect succeeded.
                     device.EnableAutoReconnect(false);
 
-                    common_agent.thingstate.ThingStatus status0;
-                    string message0;
+                    common_agent.thingstate.ThingStatus disconnectStatus;
+                    string disconnectMessage;
                     if (error == null)
                     {
-                        status0 = common_agent.thingstate.ThingStatus.Inactive;
-                        message0 = "Inactive";
+                        disconnectStatus = common_agent.thingstate.ThingStatus.Inactive;
+                        disconnectMessage = "Inactive";
                     }
                     else
                     {
-                        status0 = common_agent.thingstate.ThingStatus.Error;
-                        message0 = error.Message;
+                        disconnectStatus = common_agent.thingstate.ThingStatus.Error;
+                        disconnectMessage = error.Message;
                     }
 
-                    Service.UpdateThingState(device.ThingId(), status0,
-                        common_agent.thingstate.StateOption.WithReason(message0));
+                    Service.UpdateThingState(device.ThingId(), disconnectStatus,
+                        common_agent.thingstate.StateOption.WithReason(disconnectMessage));
                     break;
 
                 case "add_job":
