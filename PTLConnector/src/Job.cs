@@ -64,12 +64,12 @@ namespace PTLConnector
             _dataShow.Add("D", 0x0D);
             _dataShow.Add("E", 0x0E);
             _dataShow.Add("F", 0x0F);
-            _dataShow.Add("G", Convert.ToByte(6));
-            _dataShow.Add("I", Convert.ToByte(1));
-            _dataShow.Add("O", Convert.ToByte(0));
-            _dataShow.Add("S", Convert.ToByte(5));
-            _dataShow.Add("Y", Convert.ToByte(4));
-            _dataShow.Add("Z", Convert.ToByte(2));
+            _dataShow.Add("G", 6);
+            _dataShow.Add("I", 1);
+            _dataShow.Add("O", 0);
+            _dataShow.Add("S", 5);
+            _dataShow.Add("Y", 4);
+            _dataShow.Add("Z", 2);
 
             _dataShow.Add("a", 0x0A);
             _dataShow.Add("b", 0x0B);
@@ -77,18 +77,18 @@ namespace PTLConnector
             _dataShow.Add("d", 0x0D);
             _dataShow.Add("e", 0x0E);
             _dataShow.Add("f", 0x0F);
-            _dataShow.Add("g", Convert.ToByte(9));
-            _dataShow.Add("i", Convert.ToByte(1));
-            _dataShow.Add("o", Convert.ToByte(0));
-            _dataShow.Add("s", Convert.ToByte(5));
-            _dataShow.Add("y", Convert.ToByte(4));
-            _dataShow.Add("z", Convert.ToByte(2));
+            _dataShow.Add("g", 9);
+            _dataShow.Add("i", 1);
+            _dataShow.Add("o", 0);
+            _dataShow.Add("s", 5);
+            _dataShow.Add("y", 4);
+            _dataShow.Add("z", 2);
 
-            _dataShow.Add("r", Convert.ToByte(16));
-            _dataShow.Add("-", Convert.ToByte(17));
-            _dataShow.Add("Full", Convert.ToByte(18));
-            _dataShow.Add("Null", Convert.ToByte(19));
-            _dataShow.Add(" ", Convert.ToByte(19));
+            _dataShow.Add("r", 16);
+            _dataShow.Add("-", 17);
+            _dataShow.Add("Full", 18);
+            _dataShow.Add("Null", 19);
+            _dataShow.Add(" ", 19);
         }
     }
 }
